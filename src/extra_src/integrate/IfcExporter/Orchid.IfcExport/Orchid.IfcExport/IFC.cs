@@ -231,7 +231,6 @@ namespace Orchid.IfcExport
                 throw new Exception(IfcBaseNotif.IFCBuiltInType);
             }
             string name = $"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}";
-            var configurations = InitializeConfigurations(setting, name);
 
             if (ifcVersion != null)
                 setting.IFCVersion = (IFCVersion)Services.ParseToEnum(typeof(IFCVersion), ifcVersion);
@@ -245,6 +244,7 @@ namespace Orchid.IfcExport
                 setting.SitePlacement = (Revit.IFC.Common.Enums.SiteTransformBasis)Services.ParseToEnum(
                     typeof(Revit.IFC.Common.Enums.SiteTransformBasis), projectLocation);
 
+            var configurations = InitializeConfigurations(setting, name);
             UpdateConfigurations(configurations, setting);
 
             return setting;
@@ -413,7 +413,7 @@ namespace Orchid.IfcExport
             setting.UpdateOptions(ifcExportOptions, viewId);
 
             string currentFolder = Path.GetDirectoryName(doc.PathName);
-            file = file ?? currentFolder + "\\" + doc.Title;
+            file = file ?? Path.Combine(currentFolder, doc.Title);
             file = Environment.ExpandEnvironmentVariables(file);
             string fileName = Path.GetFileName(file);
             string folderName = Path.GetDirectoryName(file);

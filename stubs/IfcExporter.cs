@@ -66,7 +66,7 @@ namespace BIM.IFC.Export.UI
             return inSession ?? (inSession = new IFCExportConfiguration { Name = "<In-Session Setup>" });
         }
 
-        internal IFCExportConfiguration Copy() => (IFCExportConfiguration)MemberwiseClone();
+        public IFCExportConfiguration Clone() => (IFCExportConfiguration)MemberwiseClone();
 
         public void DeserializeFromJson(IDictionary<string, object> dictionary, JavaScriptSerializer serializer)
         {
@@ -126,7 +126,7 @@ namespace BIM.IFC.Export.UI
         {
             if (Document != null)
             {
-                saved.ForEach(x => Add(x.Copy()));
+                saved.ForEach(x => Add(x.Clone()));
             }
         }
 
@@ -136,7 +136,7 @@ namespace BIM.IFC.Export.UI
             {
                 throw new System.InvalidOperationException("The IFC export add-in has not been run in this session.");
             }
-            saved = Values.Where(x => !x.IsBuiltIn && x != IFCExportConfiguration.GetInSession()).Select(x => x.Copy()).ToList();
+            saved = Values.Where(x => !x.IsBuiltIn && x != IFCExportConfiguration.GetInSession()).Select(x => x.Clone()).ToList();
         }
     }
 }

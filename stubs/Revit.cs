@@ -40,6 +40,9 @@ namespace Autodesk.Revit.DB
             set { activeView = value; }
         }
 
+        // The stand-in has no element types: the views it makes take any type id.
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup group) => new ElementId(-1);
+
         public bool Export(string folder, string name, IFCExportOptions options)
         {
             string extension = options.Options.TryGetValue("IFCFileType", out string format) && format.EndsWith("ZIP") ? "ifcZIP" : "ifc";
@@ -58,6 +61,11 @@ namespace Autodesk.Revit.DB
         }
 
         public override string ToString() => id.ToString();
+    }
+
+    public enum ElementTypeGroup
+    {
+        ViewType3D
     }
 
     public enum BuiltInParameter
@@ -99,6 +107,15 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         public View3D(Document document, string name) : base(document, name) { }
+
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!document.IsModifiable)
+            {
+                throw new InvalidOperationException("Modification outside of a transaction.");
+            }
+            return new View3D(document, "3D View");
+        }
     }
 
     public class Parameter

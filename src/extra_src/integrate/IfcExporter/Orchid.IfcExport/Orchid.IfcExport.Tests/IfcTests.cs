@@ -81,11 +81,12 @@ namespace Orchid.IfcExport.Tests
         public void DuplicateOfABuiltInSetupIsSaveable()
         {
             OpenProject();
-            IFC.DuplicateSetting(IFC.SettingByName(BuiltIn[2]), "Design copy");
+            IF original = IFC.SettingByName(BuiltIn[2]);
+            IFC.DuplicateSetting(original, "Design copy");
             IF copy = IFC.SettingByName("Design copy");
             Assert.False(copy.IsBuiltIn);
             Assert.Equal(IFCVersion.IFC4DTV, copy.IFCVersion);
-            Assert.True(IFC.SettingByName(BuiltIn[2]).IsBuiltIn);
+            Assert.True(original.IsBuiltIn && original.Name == BuiltIn[2]);
         }
 
         [Fact]
@@ -102,6 +103,9 @@ namespace Orchid.IfcExport.Tests
             Assert.True(imported.ExportBaseQuantities);
             Assert.Equal(2, imported.SpaceBoundaries);
             Assert.Equal("psets.txt", imported.ExportUserDefinedPsetsFileName);
+            File.WriteAllText(Path.Combine(Folder, "bad.json"), "{ \"Name\": \"Bad\", \"IFCVersion\": \"IFC9\" }");
+            Assert.ThrowsAny<Exception>(() => IFC.ImportSetting(Path.Combine(Folder, "bad.json")));
+            Assert.DoesNotContain("Bad", Names());
         }
 
         [Fact]
@@ -205,15 +209,20 @@ namespace Orchid.IfcExport.Tests
         }
 
         [Fact]
-        public void ExportWithNoInputsWritesBesideTheCurrentDocument()
+        public void ExportWithNoFileWritesBesideASavedDocumentOnly()
         {
             OpenProject("Current");
             Assert.Equal("IFC file exported successfully", IFC.Export(null, null, null, null, null));
             Assert.Contains("FileVersion=IFC2x3CV2", File.ReadAllLines(Path.Combine(Folder, "Current.ifc")));
+            var unsaved = new Autodesk.Revit.DB.Document("");
+            unsaved.ActiveView = new View3D(unsaved, "{3D}");
+            AssertRefused("The document is not saved: give a file to export to.", () => IFC.Export(new Revit.Application.Document(unsaved), null, null, null, null));
+            IFC.Export(new Revit.Application.Document(unsaved), null, null, null, Path.Combine(Folder, "Unsaved"));
+            Assert.True(File.Exists(Path.Combine(Folder, "Unsaved.ifc")));
         }
 
         [Fact]
-        public void ExportWithoutActiveViewUsesThe3DView()
+        public void ExportWithoutActiveViewUsesOrAddsThe3DView()
         {
             OpenProject();
             var document = new Autodesk.Revit.DB.Document(Path.Combine(Folder, "No view.rvt"));
@@ -222,6 +231,11 @@ namespace Orchid.IfcExport.Tests
             IF visible = IFC.SettingAdditional(IFC.CreateSetting("Visible"), false, false, true);
             IFC.Export(new Revit.Application.Document(document), visible, null, null, null);
             Assert.Contains($"FilterViewId={view.Id}", File.ReadAllLines(Path.Combine(Folder, "No view.ifc")));
+            var bare = new Autodesk.Revit.DB.Document(Path.Combine(Folder, "No 3D.rvt"));
+            Assert.Equal("IFC file exported successfully", IFC.Export(new Revit.Application.Document(bare), visible, null, null, null));
+            Element added = new FilteredElementCollector(bare).WherePasses(new ElementClassFilter(typeof(View3D))).Single();
+            Assert.Contains($"FilterViewId={added.Id}", File.ReadAllLines(Path.Combine(Folder, "No 3D.ifc")));
+            Assert.False(bare.IsModifiable);
         }
 
         [Fact]

@@ -84,6 +84,12 @@ namespace Orchid.IfcExport
             Autodesk.Revit.DB.View3D newView = new FilteredElementCollector(document).WherePasses(filter)
                 .Where(x => x.Name == "{3D}")
                 .FirstOrDefault() as Autodesk.Revit.DB.View3D;
+            if (newView == null)
+            {
+                Services.TransactionEnsure(document, "Default 3D view");
+                newView = Autodesk.Revit.DB.View3D.CreateIsometric(document, document.GetDefaultElementTypeId(ElementTypeGroup.ViewType3D));
+                Services.TransactionDone();
+            }
             return newView;
         }
 
@@ -129,6 +135,7 @@ namespace Orchid.IfcExport
         [NodeCategory("Create")]
         public static IF DuplicateSetting(IF setting, string name)
         {
+            setting = setting.Clone();
             setting.Name = name;
             EnsureSaveableConfiguration(setting);
             var configurations = Configurations;
@@ -154,7 +161,7 @@ namespace Orchid.IfcExport
                 MethodInfo mi = typeof(BIM.IFC.Export.UI.IFCExportConfiguration).GetMethod("DeserializeFromJson");
                 mi.Invoke(setting, new object[] { netDic, new System.Web.Script.Serialization.JavaScriptSerializer() });
             }
-            catch (Exception) { }
+            catch (TargetInvocationException e) { throw e.InnerException; }
 
             var configurations = Configurations;
             try
@@ -412,8 +419,8 @@ namespace Orchid.IfcExport
             IFCExportOptions ifcExportOptions = new IFCExportOptions();
             setting.UpdateOptions(ifcExportOptions, viewId);
 
-            string currentFolder = Path.GetDirectoryName(doc.PathName);
-            file = file ?? Path.Combine(currentFolder, doc.Title);
+            string currentFolder = doc.PathName == "" ? null : Path.GetDirectoryName(doc.PathName);
+            file = file ?? Path.Combine(currentFolder ?? throw new Exception("The document is not saved: give a file to export to."), doc.Title);
             file = Environment.ExpandEnvironmentVariables(file);
             string fileName = Path.GetFileName(file);
             string folderName = Path.GetDirectoryName(file);

@@ -34,6 +34,15 @@ namespace Autodesk.Revit.DB
         public bool IsModifiable => OpenTransaction != null;
         internal Transaction OpenTransaction { get; set; }
 
+        // Revit refuses a change to a document that has no open transaction.
+        internal void EnsureModifiable()
+        {
+            if (!IsModifiable)
+            {
+                throw new InvalidOperationException("Modification outside of a transaction.");
+            }
+        }
+
         public View ActiveView
         {
             get { return activeView ?? throw new InvalidOperationException("The document has no active view."); }
@@ -110,10 +119,7 @@ namespace Autodesk.Revit.DB
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
-            if (!document.IsModifiable)
-            {
-                throw new InvalidOperationException("Modification outside of a transaction.");
-            }
+            document.EnsureModifiable();
             return new View3D(document, "3D View");
         }
     }
@@ -132,10 +138,7 @@ namespace Autodesk.Revit.DB
 
         public bool Set(ElementId id)
         {
-            if (!document.IsModifiable)
-            {
-                throw new InvalidOperationException("Modification outside of a transaction.");
-            }
+            document.EnsureModifiable();
             value = id;
             return true;
         }

@@ -28,14 +28,13 @@ namespace Orchid.IfcExport
         IFC() { }
         public static string ReadMe()
         {
-            string readme = "To be able to use the export nodes for \n" +
+            return "To be able to use the export nodes for \n" +
                 "\"IFC for Revit\", please run the \n" +
                 "IfcExporter plugin manually once the \n" +
                 "Revit application is opened. \n" +
                 "The IfcExporter needs to be initialized \n" +
                 "before it is possible to update settings \n" +
                 "or use saved settings!";
-            return readme;
         }
 
         internal static BIM.IFC.Export.UI.IFCExportConfigurationsMap Configurations
@@ -113,8 +112,7 @@ namespace Orchid.IfcExport
         [NodeCategory("Query")]
         public static IF SettingByName([DefaultArgument("\"<In-Session Setup>\"")] string name)
         {
-            IF setting = GetConfiguration(name);
-            return setting;
+            return GetConfiguration(name);
         }
 
         [NodeCategory("Create")]
@@ -190,16 +188,14 @@ namespace Orchid.IfcExport
 
         public static bool RemoveSetting(string name)
         {
-            var output = false;
             var configurations = Configurations;
             try
             {
                 configurations.Remove(name);
                 configurations.UpdateSavedConfigurations();
-                output = true;
             }
             catch (Exception) { throw new Exception(IfcBaseNotif.InitializeIfcExporter); }
-            return output;
+            return true;
         }
 
         internal static BIM.IFC.Export.UI.IFCExportConfigurationsMap InitializeConfigurations(IF setting, string transactionName)

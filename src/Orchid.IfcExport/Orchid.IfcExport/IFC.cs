@@ -433,18 +433,18 @@ namespace Orchid.IfcExport
             param.Set(activePhaseId);
             ifcExportOptions.AddOption("ActivePhase", activePhaseId.ToString());
 
-            string noOverwriteMessage = "IFC file was NOT exported!";
+            string message = "IFC file was NOT exported!";
             if (overwrite || (!fileExists))
             {
                 doc.Export(folderName, fileName, ifcExportOptions);
-                noOverwriteMessage = "IFC file exported successfully";
+                message = "IFC file exported successfully";
             }
 
             param.Set(previousPhaseId);
 
             Services.TransactionEnd(document);
 
-            return noOverwriteMessage;
+            return message;
         }
     }
 }

@@ -266,7 +266,8 @@ namespace Orchid.IfcExport.Tests
             AssertRefused(IfcBaseNotif.InitializeIfcExporter, () => IFC.SettingGeneral(IF.GetInSession(), null, null, 1, null));
             Assert.True(failed.IsModifiable);
             OpenProject("Next");
-            Assert.Equal("IFC file exported successfully", IFC.Export(null, null, null, null, null));
+            var bare = new Autodesk.Revit.DB.Document(Path.Combine(Folder, "Next, no view.rvt"));
+            Assert.Equal("IFC file exported successfully", IFC.Export(new Revit.Application.Document(bare), null, null, null, null));
             Assert.False(failed.IsModifiable);
         }
     }

@@ -393,6 +393,7 @@ namespace Orchid.IfcExport
         {
             string name = $"{MethodBase.GetCurrentMethod().DeclaringType.Name}.{MethodBase.GetCurrentMethod().Name}";
             var doc = ITX.InitProjectDocument(document);
+            Services.KillTransactionManager();
 
             Autodesk.Revit.DB.View internalView = null;
             ElementId viewId = null;
@@ -424,7 +425,6 @@ namespace Orchid.IfcExport
             string fullFilePath = $"{file}.{fileExt}";
             bool fileExists = File.Exists(fullFilePath);
 
-            Services.KillTransactionManager();
             Services.TransactionEnsure(doc, name);
 
             Parameter param = internalView.get_Parameter(BuiltInParameter.VIEW_PHASE);
